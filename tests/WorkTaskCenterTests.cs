@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace JalviNo.eShop.BaseLib.Tests
+{
+    /// <summary>
+    /// Each test drives the singleton center in its own store folder with its own tag.
+    /// </summary>
+    public class WorkTaskCenterTests : IDisposable
+    {
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "wtc-" + Guid.NewGuid().ToString("N"));
+        private readonly List<string> _logs = new List<string>();
+        private readonly WorkTaskCenter _center = WorkTaskCenter.Instance;
+
+        public WorkTaskCenterTests()
+        {
+            _center.End();
+            drainQueue();
+            _center.setDbRoot(_root).setTaskUsePeriod(100).registLogger(log => { lock (_logs) { _logs.Add(log.ToString()); } });
+        }
+
+        public void Dispose()
+        {
+            _center.End();
+            drainQueue();
+            try
+            {
+                Directory.Delete(_root, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        #region [ jobs ]
+
+        [Fact]
+        public void addedTaskIsRunWithItsDataThenErasedAndCleanedFromIndex()
+        {
+            _center.registTaskHander(new JobHandler());
+            startCenter();
+            WorkTask task = newTask("job", "hello");
+
+            Assert.True(_center.addTask(task));
+
+            Assert.True(waitFor(() => RecordingHandler.ran("job").Any()));
+            Assert.Equal("hello", RecordingHandler.ran("job").Single().Item2.data);
+            Assert.True(waitFor(() => !File.Exists(datFile(task.tid))));
+            Assert.True(waitFor(() => !indexLines().Contains(task.tid), 12000));
+        }
+
+        [Fact]
+        public void failingHandlerIsTriedMaxTryPlusOneTimesAndBackupStays()
+        {
+            _center.registTaskHander(new FailHandler());
+            RecordingHandler.setFailing("fail", true);
+            startCenter();
+            WorkTask task = newTask("fail", "never");
+            task.maxTry = 2;
+
+            _center.addTask(task);
+
+            Assert.True(waitFor(() => RecordingHandler.ran("fail").Count >= 3));
+            Thread.Sleep(1000);
+            Assert.Equal(3, RecordingHandler.ran("fail").Count);
+            Assert.True(File.Exists(datFile(task.tid)));
+        }
+
+        [Fact]
+        public void taskWithoutHandlerIsLoggedAndNextTaskStillRuns()
+        {
+            _center.registTaskHander(new AfterMissingHandler());
+            startCenter();
+
+            _center.addTask(newTask("noHandler", "lost"));
+            _center.addTask(newTask("afterMissing", "next"));
+
+            Assert.True(waitFor(() => RecordingHandler.ran("afterMissing").Any()));
+            lock (_logs)
+            {
+                Assert.Contains(_logs, l => l.StartsWith("#task#任务处理失败"));
+            }
+        }
+
+        [Fact]
+        public void secondHandlerForTakenTagIsIgnored()
+        {
+            _center.registTaskHander(new FirstTakenHandler()).registTaskHander(new SecondTakenHandler());
+            startCenter();
+
+            _center.addTask(newTask("taken", "first"));
+
+            Assert.True(waitFor(() => RecordingHandler.ran("taken").Any()));
+            Assert.Equal(nameof(FirstTakenHandler), RecordingHandler.ran("taken").Single().Item1);
+        }
+
+        #endregion
+
+        #region [ helpers ]
+
+        /// <summary>
+        /// Starts the center and waits past its first load round, so that a task added
+        /// afterwards is queued only once.
+        /// </summary>
+        private void startCenter()
+        {
+            _center.start();
+            Thread.Sleep(1500);
+        }
+
+        private static WorkTask newTask(string tag, string data)
+        {
+            return new WorkTask { attrTag = tag, data = data, maxTry = 0 };
+        }
+
+        private static void drainQueue()
+        {
+            while (WorkQueue.Instance.removeFirst() != null) { }
+        }
+
+        private string datFile(string tid)
+        {
+            return Path.Combine(_root, "tdb", tid + ".dat");
+        }
+
+        private string[] indexLines()
+        {
+            string index = Path.Combine(_root, "tdb", "index.dat");
+            return File.Exists(index) ? File.ReadAllLines(index) : new string[0];
+        }
+
+        /// <summary>
+        /// Polls until the condition holds; a file read that meets the center's own lock is retried.
+        /// </summary>
+        private static bool waitFor(Func<bool> condition, int timeout = 8000)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(timeout);
+            while (DateTime.Now < end)
+            {
+                try
+                {
+                    if (condition()) return true;
+                }
+                catch (IOException)
+                {
+                }
+                Thread.Sleep(50);
+            }
+            return false;
+        }
+
+        #endregion
+    }
+}
