@@ -53,6 +53,14 @@ namespace JalviNo.eShop.BaseLib
         /// tag与handler映射表
         /// </summary>
         private Dictionary<string, Type> _handlerMap = new Dictionary<string, Type>();
+        /// <summary>
+        /// 本轮运行的标记,作为定时器的state传入;End()后为null,旧一轮的回调不再取任务也不再重设定时器
+        /// </summary>
+        private object _runToken;
+        /// <summary>
+        /// 保护_runToken与三个定时器的锁
+        /// </summary>
+        private readonly object _runLocker = new object();
 
         #region [ constructor ]
 
@@ -66,9 +74,13 @@ namespace JalviNo.eShop.BaseLib
 
         public void start()
         {
-            _dbTimer = new Timer(new TimerCallback(loadTaskFromdbCallback), null, 1000, -1);
-            _useTimer = new Timer(new TimerCallback(useTaskCallback), null, 2000, -1);
-            _inxTimer = new Timer(new TimerCallback(clearIndexCallback), null, 5000, -1);
+            lock (_runLocker)
+            {
+                object run = _runToken = new object();
+                _dbTimer = new Timer(new TimerCallback(loadTaskFromdbCallback), run, 1000, -1);
+                _useTimer = new Timer(new TimerCallback(useTaskCallback), run, 2000, -1);
+                _inxTimer = new Timer(new TimerCallback(clearIndexCallback), run, 5000, -1);
+            }
         }
 
         /// <summary>
@@ -96,7 +108,7 @@ namespace JalviNo.eShop.BaseLib
             {
                 // One-shot timer re-armed after every run, failed or not, so index cleaning
                 // repeats every _indexTRecyclePeriod ms (10000 by default).
-                _inxTimer.Change(_indexTRecyclePeriod, -1);
+                rearm(state, _inxTimer, _indexTRecyclePeriod);
             }
         }
         /// <summary>
@@ -154,7 +166,7 @@ namespace JalviNo.eShop.BaseLib
                 }
                 // The timers are one-shot (period -1) and re-armed in finally, so a callback never
                 // overlaps itself. The next load runs 1200000 ms (20 minutes) later.
-                _dbTimer.Change(1200000, -1);
+                rearm(state, _dbTimer, 1200000);
             }
         }
         /// <summary>
@@ -211,7 +223,7 @@ namespace JalviNo.eShop.BaseLib
             {
                 // The queued task carries no payload, because addTask clears data after backing it
                 // up. The payload is read back from the task's .dat file.
-                WorkTask task = WorkQueue.Instance.removeFirst();
+                WorkTask task = takeTask(state);
                 if (task != null)
                 {
                     WorkTask retTask = ReadTaskFromDat(task.tid);
@@ -249,7 +261,7 @@ namespace JalviNo.eShop.BaseLib
                 // Re-armed after each attempt, including the early return when the .dat file is
                 // missing. At most one task is taken per _useTaskPeriod, which is how the rate is
                 // limited.
-                _useTimer.Change(_useTaskPeriod, -1);
+                rearm(state, _useTimer, _useTaskPeriod);
             }
         }
         /// <summary>
@@ -352,6 +364,29 @@ namespace JalviNo.eShop.BaseLib
 
         #region [ private operation ]
 
+        /// <summary>
+        /// 重设定时器,仅当run仍是本轮运行时;End()释放的定时器不会再被调用Change
+        /// </summary>
+        private void rearm(object run, Timer timer, int dueTime)
+        {
+            lock (_runLocker)
+            {
+                if (run == _runToken)
+                {
+                    timer.Change(dueTime, -1);
+                }
+            }
+        }
+        /// <summary>
+        /// 从队列取出一个任务,本轮运行已被End()结束时返回null
+        /// </summary>
+        private WorkTask takeTask(object run)
+        {
+            lock (_runLocker)
+            {
+                return run == _runToken ? WorkQueue.Instance.removeFirst() : null;
+            }
+        }
         private bool makeDbDir()
         {
             string folder = Path.Combine(_dbRoot, DB_SubFolder);
@@ -919,9 +954,18 @@ namespace JalviNo.eShop.BaseLib
 
         #endregion
 
+        /// <summary>
+        /// 停止任务中心:释放三个定时器,之后不再取任务;再次start()即重新运行
+        /// </summary>
         public bool End()
         {
-
+            lock (_runLocker)
+            {
+                _runToken = null;
+                _dbTimer?.Dispose();
+                _useTimer?.Dispose();
+                _inxTimer?.Dispose();
+            }
             return true;
         }
     }

@@ -46,4 +46,5 @@ namespace JalviNo.eShop.BaseLib.Tests
     [Task("afterMissing")] public class AfterMissingHandler : RecordingHandler { }
     [Task("taken")] public class FirstTakenHandler : RecordingHandler { }
     [Task("taken")] public class SecondTakenHandler : RecordingHandler { }
+    [Task("end")] public class EndHandler : RecordingHandler { }
 }

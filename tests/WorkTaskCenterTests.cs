@@ -100,6 +100,22 @@ namespace JalviNo.eShop.BaseLib.Tests
             Assert.Equal(nameof(FirstTakenHandler), RecordingHandler.ran("taken").Single().Item1);
         }
 
+        [Fact]
+        public void endedCenterTakesNoTaskUntilStartedAgain()
+        {
+            _center.registTaskHander(new EndHandler());
+            startCenter();
+            Thread.Sleep(1000);
+
+            Assert.True(_center.End());
+            _center.addTask(newTask("end", "later"));
+            Thread.Sleep(1500);
+            Assert.Empty(RecordingHandler.ran("end"));
+
+            _center.start();
+            Assert.True(waitFor(() => RecordingHandler.ran("end").Any()));
+        }
+
         #endregion
 
         #region [ helpers ]
