@@ -611,8 +611,8 @@ namespace JalviNo.eShop.BaseLib
                                             if (!flag) { flag = true; };
                                             partWriter.WriteLine(content);
                                         }
+                                        i++;
                                     }
-                                    i++;
                                 }
                                 if (flag)
                                 {

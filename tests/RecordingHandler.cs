@@ -47,4 +47,7 @@ namespace JalviNo.eShop.BaseLib.Tests
     [Task("taken")] public class FirstTakenHandler : RecordingHandler { }
     [Task("taken")] public class SecondTakenHandler : RecordingHandler { }
     [Task("end")] public class EndHandler : RecordingHandler { }
+    [Task("recover")] public class RecoverHandler : RecordingHandler { }
+    [Task("older")] public class OlderHandler : RecordingHandler { }
+    [Task("olderDone")] public class OlderDoneHandler : RecordingHandler { }
 }

@@ -118,6 +118,80 @@ namespace JalviNo.eShop.BaseLib.Tests
 
         #endregion
 
+        #region [ recovery ]
+
+        [Fact]
+        public void unfinishedTaskInIndexIsRunAfterRestart()
+        {
+            _center.registTaskHander(new RecoverHandler());
+            _center.addTask(newTask("recover", "again"));
+            drainQueue();
+
+            _center.start();
+
+            Assert.True(waitFor(() => RecordingHandler.ran("recover").Any()));
+            WorkTask run = RecordingHandler.ran("recover").Single().Item2;
+            Assert.Equal("again", run.data);
+            Assert.True(run.isFromPersistence);
+        }
+
+        [Fact]
+        public void firstLoadRoundTakesHundredIdsAndLeavesTheRestInIndex()
+        {
+            List<string> tids = new List<string>();
+            for (int i = 0; i < 105; i++)
+            {
+                WorkTask task = newTask("top", i.ToString());
+                _center.addTask(task);
+                tids.Add(task.tid);
+            }
+            drainQueue();
+
+            _center.start();
+
+            Assert.True(waitFor(() => indexLines().SequenceEqual(tids.Skip(100))));
+            // Ended before the first use round, so the load round's tasks stay in the queue.
+            _center.End();
+            List<string> queued = new List<string>();
+            waitFor(() =>
+            {
+                for (WorkTask task; (task = WorkQueue.Instance.removeFirst()) != null;)
+                {
+                    queued.Add(task.tid);
+                }
+                return queued.Count >= 100;
+            });
+            Assert.Equal(tids.Take(100), queued);
+        }
+
+        [Fact]
+        public void olderBackupIsPutBackInEmptyIndexAndRunAfterRestart()
+        {
+            _center.registTaskHander(new OlderHandler()).registTaskHander(new OlderDoneHandler());
+            RecordingHandler.setFailing("older", true);
+            startCenter();
+            WorkTask lost = newTask("older", "lost");
+            _center.addTask(lost);
+            Assert.True(waitFor(() => RecordingHandler.ran("older").Any()));
+            // A later task done makes the cleanup round empty the index, leaving lost.dat unlisted.
+            _center.addTask(newTask("olderDone", "done"));
+            Assert.True(waitFor(() => RecordingHandler.ran("olderDone").Any() && !indexLines().Any(), 12000));
+            File.SetLastWriteTime(datFile(lost.tid), DateTime.Now.AddDays(-1));
+            Assert.True(new FileInfo(datFile(lost.tid)).CreationTime < DateTime.Today);
+
+            _center.End();
+            _center.start();
+            Assert.True(waitFor(() => indexLines().SequenceEqual(new[] { lost.tid })));
+
+            RecordingHandler.setFailing("older", false);
+            _center.End();
+            _center.start();
+            Assert.True(waitFor(() => RecordingHandler.ran("older").Any(r => r.Item2.isFromPersistence && r.Item2.data == "lost")));
+            Assert.True(waitFor(() => !File.Exists(datFile(lost.tid))));
+        }
+
+        #endregion
+
         #region [ helpers ]
 
         /// <summary>
