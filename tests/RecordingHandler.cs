@@ -5,7 +5,7 @@ using System.Linq;
 namespace JalviNo.eShop.BaseLib.Tests
 {
     /// <summary>
-    /// Records every task it runs; fails the tags listed in Failing. Subclasses only add a tag.
+    /// Records every task it runs; fails the tags set by setFailing. Subclasses only add a tag.
     /// </summary>
     public class RecordingHandler : ITaskHandler
     {
