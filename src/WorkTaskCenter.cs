@@ -185,9 +185,8 @@ namespace JalviNo.eShop.BaseLib
             List<FileInfo> flist = folder.GetFiles("*.dat").Where(f => (yes - f.CreationTime).Ticks > 0 && !f.Name.EndsWith("index.dat", StringComparison.OrdinalIgnoreCase) && !f.Name.EndsWith("indext.dat", StringComparison.OrdinalIgnoreCase)).ToList();
 
             loseIds = new List<string>();
-            // The list is keyed by timeStamp, so ids are restored in timestamp order. Two tasks
-            // with the same timeStamp make Add throw, and the whole restore round is then logged
-            // as failed.
+            // The list is keyed by timeStamp followed by tid, so ids are restored in timestamp
+            // order, and two tasks with the same timeStamp each keep their own key.
             SortedList<string, string> sortList = new SortedList<string, string>();
             flist.ForEach(e =>
             {
@@ -206,7 +205,7 @@ namespace JalviNo.eShop.BaseLib
                     string sdata = AESHelper.Decrypt(content);
                     var js = new JavaScriptSerializer();
                     WorkTask task = js.Deserialize<WorkTask>(sdata);
-                    sortList.Add(task.timeStamp, task.tid);
+                    sortList.Add(task.timeStamp + task.tid, task.tid);
                 }
             });
             loseIds = sortList.Values.ToList();
@@ -339,16 +338,17 @@ namespace JalviNo.eShop.BaseLib
         {
             try
             {
-                // The task is queued only when the backup step succeeds. True is returned even
-                // when it is not queued, because only an exception leads to false.
+                // The task is queued only when the backup step succeeds; otherwise false is
+                // returned.
                 if (bakTask2db(task))
                 {
                     // The payload lives only in the .dat file. The queued copy is kept light and
                     // is refilled by useTaskCallback.
                     task.data = "";
                     WorkQueue.Instance.add(task);
+                    return true;
                 }
-                return true;
+                return false;
             }
             catch (Exception ex)
             {
@@ -614,6 +614,9 @@ namespace JalviNo.eShop.BaseLib
                                         i++;
                                     }
                                 }
+                                // index.dat is closed before it is replaced, since an open file
+                                // cannot be deleted.
+                                inxReader.Close();
                                 if (flag)
                                 {
                                     try
@@ -733,7 +736,9 @@ namespace JalviNo.eShop.BaseLib
                                     else
                                     {
                                         if (!flag) { flag = true; };
-                                        using (FileStream partStream = File.Create(IndexTPart))
+                                        // The first line past top starts the part file, and
+                                        // each later line is appended to it.
+                                        using (FileStream partStream = new FileStream(IndexTPart, i == top ? FileMode.Create : FileMode.Append))
                                         {
                                             using (StreamWriter pw = new StreamWriter(partStream))
                                             {
@@ -912,8 +917,8 @@ namespace JalviNo.eShop.BaseLib
             }
         }
         /// <summary>
-        /// Returns false only when the data directory cannot be made. A failed index write or
-        /// backup write still returns true.
+        /// Returns false when the data directory cannot be made, or when the index write or the
+        /// backup write fails.
         /// </summary>
         private bool bakTask2db(WorkTask task)
         {
@@ -929,9 +934,9 @@ namespace JalviNo.eShop.BaseLib
             // backup is not written at all.
             if (writeIndex(task.tid))
             {
-                WriteTask2Dat(task);
+                return WriteTask2Dat(task);
             }
-            return true;
+            return false;
         }
         /// <summary>
         /// Used both after success and after a failed add. In both cases the id is recorded in

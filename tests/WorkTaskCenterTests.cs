@@ -116,6 +116,30 @@ namespace JalviNo.eShop.BaseLib.Tests
             Assert.True(waitFor(() => RecordingHandler.ran("end").Any()));
         }
 
+        [Fact]
+        public void taskWhoseBackupCannotBeWrittenIsReportedAndNotQueued()
+        {
+            WorkTask task = newTask("job", "unsaved");
+            Directory.CreateDirectory(datFile(task.tid));
+
+            Assert.False(_center.addTask(task));
+            Assert.Null(WorkQueue.Instance.removeFirst());
+        }
+
+        [Fact]
+        public void cleanupRoundKeepsEveryFinishedIdPastItsThousand()
+        {
+            string indexT = Path.Combine(_root, "tdb", "indexT.dat");
+            string[] done = Enumerable.Range(0, 1003).Select(i => "done" + i).ToArray();
+            Directory.CreateDirectory(Path.GetDirectoryName(indexT));
+            File.WriteAllLines(indexT, done);
+
+            _center.start();
+
+            Assert.True(waitFor(() => File.ReadAllLines(indexT).Length < done.Length));
+            Assert.Equal(done.Skip(1000), File.ReadAllLines(indexT));
+        }
+
         #endregion
 
         #region [ recovery ]
@@ -188,6 +212,26 @@ namespace JalviNo.eShop.BaseLib.Tests
             _center.start();
             Assert.True(waitFor(() => RecordingHandler.ran("older").Any(r => r.Item2.isFromPersistence && r.Item2.data == "lost")));
             Assert.True(waitFor(() => !File.Exists(datFile(lost.tid))));
+        }
+
+        [Fact]
+        public void olderBackupsWithOneTimeStampAreBothPutBack()
+        {
+            WorkTask first = newTask("twin", "a");
+            WorkTask second = newTask("twin", "b");
+            second.timeStamp = first.timeStamp;
+            foreach (WorkTask task in new[] { first, second })
+            {
+                _center.addTask(task);
+                File.SetLastWriteTime(datFile(task.tid), DateTime.Now.AddDays(-1));
+            }
+            drainQueue();
+            File.Delete(Path.Combine(_root, "tdb", "index.dat"));
+
+            _center.start();
+
+            Assert.True(waitFor(() => indexLines().Length == 2));
+            Assert.Equal(new[] { first.tid, second.tid }.OrderBy(t => t, StringComparer.Ordinal), indexLines());
         }
 
         #endregion
