@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using System.Web.Script.Serialization;
 using JalviNo.eShop.BaseLib.Extensions;
 using JalviNo.eShop.BaseLib.Security;
 
@@ -77,9 +76,9 @@ namespace JalviNo.eShop.BaseLib
             lock (_runLocker)
             {
                 object run = _runToken = new object();
-                _dbTimer = new Timer(new TimerCallback(loadTaskFromdbCallback), run, 1000, -1);
-                _useTimer = new Timer(new TimerCallback(useTaskCallback), run, 2000, -1);
-                _inxTimer = new Timer(new TimerCallback(clearIndexCallback), run, 5000, -1);
+                _dbTimer = new Timer(loadTaskFromdbCallback, run, 1000, -1);
+                _useTimer = new Timer(useTaskCallback, run, 2000, -1);
+                _inxTimer = new Timer(clearIndexCallback, run, 5000, -1);
             }
         }
 
@@ -184,7 +183,6 @@ namespace JalviNo.eShop.BaseLib
             // name. The comparison ignores case because the file is written as indexT.dat.
             List<FileInfo> flist = folder.GetFiles("*.dat").Where(f => (yes - f.CreationTime).Ticks > 0 && !f.Name.EndsWith("index.dat", StringComparison.OrdinalIgnoreCase) && !f.Name.EndsWith("indext.dat", StringComparison.OrdinalIgnoreCase)).ToList();
 
-            loseIds = new List<string>();
             // The list is keyed by timeStamp followed by tid, so ids are restored in timestamp
             // order, and two tasks with the same timeStamp each keep their own key.
             SortedList<string, string> sortList = new SortedList<string, string>();
@@ -203,8 +201,7 @@ namespace JalviNo.eShop.BaseLib
                     // Decrypt. Any exception here ends the callback and is logged by
                     // loadTaskFromdbCallback.
                     string sdata = AESHelper.Decrypt(content);
-                    var js = new JavaScriptSerializer();
-                    WorkTask task = js.Deserialize<WorkTask>(sdata);
+                    WorkTask task = sdata.FromJson<WorkTask>();
                     sortList.Add(task.timeStamp + task.tid, task.tid);
                 }
             });
@@ -308,7 +305,7 @@ namespace JalviNo.eShop.BaseLib
         {
             if (_logger != null)
             {
-                _logger(obj.ToString());
+                _logger(obj);
             }
         }
         /// <summary>
@@ -457,7 +454,7 @@ namespace JalviNo.eShop.BaseLib
                                     // ends with b, so the new index holds c,d. This relies on ids
                                     // reaching indexT in the same order they were written to
                                     // index.
-                                    if (content == lastId) { flag = 1; continue; };
+                                    if (content == lastId) { flag = 1; continue; }
                                     if (flag == 1)
                                         partWriter.WriteLine(content);
                                 }
@@ -608,7 +605,7 @@ namespace JalviNo.eShop.BaseLib
                                         }
                                         else
                                         {
-                                            if (!flag) { flag = true; };
+                                            flag = true;
                                             partWriter.WriteLine(content);
                                         }
                                         i++;
@@ -735,7 +732,7 @@ namespace JalviNo.eShop.BaseLib
                                     }
                                     else
                                     {
-                                        if (!flag) { flag = true; };
+                                        flag = true;
                                         // The first line past top starts the part file, and
                                         // each later line is appended to it.
                                         using (FileStream partStream = new FileStream(IndexTPart, i == top ? FileMode.Create : FileMode.Append))
@@ -831,7 +828,6 @@ namespace JalviNo.eShop.BaseLib
 
             //对解密数据进行JSON解析得到任务队列
             List<WorkTask> entityTaskList = new List<WorkTask>();
-            JavaScriptSerializer jsonSerializer = new JavaScriptSerializer();
             DecTaskList.ForEach(t =>
             {
                 entityTaskList.Add(t.FromJson<WorkTask>());
@@ -889,8 +885,7 @@ namespace JalviNo.eShop.BaseLib
                     {
                         return task;
                     }
-                    var js = new JavaScriptSerializer();
-                    task = js.Deserialize<WorkTask>(dDataStr);
+                    task = dDataStr.FromJson<WorkTask>();
                 }
                 return task;
             }
