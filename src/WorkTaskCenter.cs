@@ -76,9 +76,9 @@ namespace JalviNo.eShop.BaseLib
             lock (_runLocker)
             {
                 object run = _runToken = new object();
-                _dbTimer = new Timer(loadTaskFromdbCallback, run, 1000, -1);
-                _useTimer = new Timer(useTaskCallback, run, 2000, -1);
-                _inxTimer = new Timer(clearIndexCallback, run, 5000, -1);
+                _dbTimer = new Timer(loadTaskFromdbCallback, run, 1000, Timeout.Infinite);
+                _useTimer = new Timer(useTaskCallback, run, 2000, Timeout.Infinite);
+                _inxTimer = new Timer(clearIndexCallback, run, 5000, Timeout.Infinite);
             }
         }
 
@@ -163,8 +163,8 @@ namespace JalviNo.eShop.BaseLib
                 {
                     Monitor.Exit(_inxLocker);
                 }
-                // The timers are one-shot (period -1) and re-armed in finally, so a callback never
-                // overlaps itself. The next load runs 1200000 ms (20 minutes) later.
+                // The timers are one-shot (period Timeout.Infinite) and re-armed in finally, so a
+                // callback never overlaps itself. The next load runs 1200000 ms (20 minutes) later.
                 rearm(state, _dbTimer, 1200000);
             }
         }
@@ -370,7 +370,7 @@ namespace JalviNo.eShop.BaseLib
             {
                 if (run == _runToken)
                 {
-                    timer.Change(dueTime, -1);
+                    timer.Change(dueTime, Timeout.Infinite);
                 }
             }
         }
