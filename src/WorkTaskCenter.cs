@@ -175,13 +175,13 @@ namespace JalviNo.eShop.BaseLib
         {
             DirectoryInfo folder = new DirectoryInfo(TDatRoot);
             //查找昨天以前创建的dat文件
-            DateTime initial = DateTime.Now;
+            DateTime now = DateTime.Now;
             // Midnight at the start of today in local time. Only files created before it count as
             // older tasks.
-            DateTime yes = new DateTime(initial.Year, initial.Month, initial.Day, 0, 0, 0);
+            DateTime today = new DateTime(now.Year, now.Month, now.Day, 0, 0, 0);
             // The index files share the .dat extension with task files, so they are excluded by
             // name. The comparison ignores case because the file is written as indexT.dat.
-            List<FileInfo> flist = folder.GetFiles("*.dat").Where(f => (yes - f.CreationTime).Ticks > 0 && !f.Name.EndsWith("index.dat", StringComparison.OrdinalIgnoreCase) && !f.Name.EndsWith("indext.dat", StringComparison.OrdinalIgnoreCase)).ToList();
+            List<FileInfo> flist = folder.GetFiles("*.dat").Where(f => (today - f.CreationTime).Ticks > 0 && !f.Name.EndsWith("index.dat", StringComparison.OrdinalIgnoreCase) && !f.Name.EndsWith("indext.dat", StringComparison.OrdinalIgnoreCase)).ToList();
 
             // The list is keyed by timeStamp followed by tid, so ids are restored in timestamp
             // order, and two tasks with the same timeStamp each keep their own key.
@@ -301,11 +301,11 @@ namespace JalviNo.eShop.BaseLib
             _logger = func;
             return this;
         }
-        internal void writeLog(string obj)
+        internal void writeLog(string message)
         {
             if (_logger != null)
             {
-                _logger(obj);
+                _logger(message);
             }
         }
         /// <summary>
@@ -580,7 +580,7 @@ namespace JalviNo.eShop.BaseLib
                         {
                             // FileMode.Create truncates the index to zero length once all ids have
                             // been taken out.
-                            using (FileStream partStream = new FileStream(Index, FileMode.Create, FileAccess.ReadWrite))
+                            using (FileStream inxStream = new FileStream(Index, FileMode.Create, FileAccess.ReadWrite))
                             {
                             }
                         }
@@ -710,7 +710,7 @@ namespace JalviNo.eShop.BaseLib
                         }
                         if (ret.Any())
                         {
-                            using (FileStream partStream = new FileStream(IndexT, FileMode.Create, FileAccess.ReadWrite))
+                            using (FileStream inxStream = new FileStream(IndexT, FileMode.Create, FileAccess.ReadWrite))
                             {
                             }
                         }
@@ -812,10 +812,10 @@ namespace JalviNo.eShop.BaseLib
                 {
                     if (!string.IsNullOrEmpty(e))
                     {
-                        string dod = AESHelper.Decrypt(e);
-                        if (!string.IsNullOrEmpty(dod))
+                        string decrypted = AESHelper.Decrypt(e);
+                        if (!string.IsNullOrEmpty(decrypted))
                         {
-                            DecTaskList.Add(dod);
+                            DecTaskList.Add(decrypted);
                         }
                     }
                 }
@@ -839,9 +839,9 @@ namespace JalviNo.eShop.BaseLib
             try
             {
                 // FileMode.Create overwrites an existing backup that has the same tid.
-                using (FileStream filestram = new FileStream(dataDb(task.tid), FileMode.Create))
+                using (FileStream fileStream = new FileStream(dataDb(task.tid), FileMode.Create))
                 {
-                    using (BinaryWriter wr = new BinaryWriter(filestram, Encoding.UTF8))
+                    using (BinaryWriter wr = new BinaryWriter(fileStream, Encoding.UTF8))
                     {
                         // Stored as the UTF-8 bytes of the encrypted JSON string. The readers
                         // decode these bytes with UTF-8 before decrypting.
